@@ -31,9 +31,9 @@ internal partial class Module1 {
   [FixedAddressValueType]
   internal static uint __exit_list_size_app_domain;
   [FixedAddressValueType]
-  internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+  internal static unsafe void** __onexitbegin_app_domain;
   [FixedAddressValueType]
-  internal static unsafe delegate*<void>* __onexitend_app_domain;
+  internal static unsafe void** __onexitend_app_domain;
   [FixedAddressValueType]
   internal static unsafe void* atExitLock;
   [FixedAddressValueType]
@@ -57,133 +57,142 @@ internal partial class Module1 {
   [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
   public static extern unsafe void* EncodePointer(void* Ptr);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe void delete(void* pointer);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("stubs", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe void NativeFree(void* pointer);
 
+  [DllImport("stubs")]
   [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe void xnOSMemCopy(void* destination, void* source, uint size);
 
+  [DllImport("stubs")]
   [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe void xnOSMemSet(void* destination, byte value, uint size);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+  [DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe int QueryPerformanceCounter(_LARGE_INTEGER* counter);
 
+  [DllImport("stubs")]
   [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe void* NativeAlloc(uint size);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe void* @new(uint size);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+  [DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe void DeleteCriticalSection(_RTL_CRITICAL_SECTION* criticalSection);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe int mbstowcs_s(uint* convertedCount, char* destination, uint destinationSize, sbyte* source, uint count);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe int wcstombs_s(uint* convertedCount, sbyte* destination, uint destinationSize, char* source, uint count);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+  [DllImport("Kinect10.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe int NuiCreateSensorById(char* instanceId, INuiSensor** sensor);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe void _wassert(char* message, char* file, uint line);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+  [DllImport("Kinect10.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe int NuiGetSensorCount(int* count);
 
+  [DllImport("stubs")]
   [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe int xnOSStrCmp(sbyte* first, sbyte* second);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+  [DllImport("Kinect10.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe int NuiCreateSensorByIndex(int index, INuiSensor** sensor);
 
+  [DllImport("stubs")]
   [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe int xnOSStrCopy(sbyte* destination, sbyte* source, uint destinationSize);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+  [DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe int CloseHandle(void* handle);
 
+  [DllImport("stubs")]
   [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe int xnOSCloseThread(void** threadHandle);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+  [DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe void* CreateEventA(_SECURITY_ATTRIBUTES* attributes, int manualReset, int initialState, sbyte* name);
 
+  [DllImport("stubs")]
   [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe int xnOSWaitForThreadExit(void* threadHandle, uint milliseconds);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+  [DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe uint WaitForSingleObject(void* handle, uint milliseconds);
 
+  [DllImport("stubs")]
   [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe void* _getFiberPtrId();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern void _amsg_exit(int errorCode);
 
+  [DllImport("stubs")]
   [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern void __security_init_cookie();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+  [DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern void Sleep(uint milliseconds);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern void _cexit();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* exceptionPointers);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   internal static extern void terminate();
@@ -452,6 +461,7 @@ internal partial class Module1 {
         try {
           if (implMemory != null) {
             impl = rd(implMemory, *(int*)((int)t + 12), OniSensorType.ONI_SENSOR_DEPTH);
+            *(int*)((int)impl + 40) = *(int*)((int)t + 4);
           }
           implConstructed = true;
         } finally {
@@ -1035,7 +1045,7 @@ internal partial class Module1 {
   }
 
   [SecurityCritical]
-  internal static unsafe int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, delegate*<void>** __ponexitend_e, delegate*<void>** __ponexitbegin_e) {
+  internal static unsafe int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, void*** __ponexitend_e, void*** __ponexitbegin_e) {
     delegate*<void> registered = null;
     // A null function, or a lock that was never initialized, returns -1 and registers nothing.
     if (func == null) {
@@ -1046,8 +1056,8 @@ internal partial class Module1 {
         try {
           // The list pointers are kept encoded. They are decoded for use here and encoded again
           // once the list is updated.
-          delegate*<void>* begin = (delegate*<void>*)DecodePointer(*__ponexitbegin_e);
-          delegate*<void>* end = (delegate*<void>*)DecodePointer(*__ponexitend_e);
+          void** begin = (void**)DecodePointer(*__ponexitbegin_e);
+          void** end = (void**)DecodePointer(*__ponexitend_e);
           int usedBytes = (int)((byte*)end - (byte*)begin);
           unchecked {
             // Each entry is 4 bytes. The list grows when the used entries reach the recorded size.
@@ -1063,8 +1073,8 @@ internal partial class Module1 {
                 IntPtr block = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(currentBytes + growBytes)));
                 // The old pointers are invalid after reallocation, so end is rebuilt from the
                 // saved byte count.
-                end = (delegate*<void>*)((byte*)block.ToPointer() + usedBytes);
-                begin = (delegate*<void>*)block.ToPointer();
+                end = (void**)((byte*)block.ToPointer() + usedBytes);
+                begin = (void**)block.ToPointer();
                 uint listSize = *__pexit_list_size;
                 *__pexit_list_size = listSize + (512u < listSize ? 512u : listSize);
               } catch (System.OutOfMemoryException) {
@@ -1072,17 +1082,17 @@ internal partial class Module1 {
                 IntPtr block = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*__pexit_list_size * 4 + 8)));
                 // end − begin is computed from the old pointers before begin is replaced. Swapping
                 // the two assignments would break the offset.
-                end = (delegate*<void>*)((byte*)block.ToPointer() + ((byte*)end - (byte*)begin));
-                begin = (delegate*<void>*)block.ToPointer();
+                end = (void**)((byte*)block.ToPointer() + ((byte*)end - (byte*)begin));
+                begin = (void**)block.ToPointer();
                 *__pexit_list_size = *__pexit_list_size + 4;
               }
             }
           }
-          *end = func;
+          *end = (void*)func;
           end++;
           registered = func;
-          *__ponexitbegin_e = (delegate*<void>*)EncodePointer(begin);
-          *__ponexitend_e = (delegate*<void>*)EncodePointer(end);
+          *__ponexitbegin_e = (void**)EncodePointer(begin);
+          *__ponexitend_e = (void**)EncodePointer(end);
         } catch (System.OutOfMemoryException) {
         }
       } finally {
@@ -1105,7 +1115,7 @@ internal partial class Module1 {
       // 128 bytes hold 32 four-byte entries, which matches the size of 32. begin equal to end
       // means the list is empty.
       IntPtr value = Marshal.AllocHGlobal(128);
-      Module1.le = (delegate*<void>*)EncodePointer(value.ToPointer());
+      Module1.le = (void**)EncodePointer(value.ToPointer());
       Module1.lf = Module1.le;
       Module1.ld = 32u;
       returnValue = 1;
@@ -1118,7 +1128,7 @@ internal partial class Module1 {
     bool hasLock = true;
     if (AllocGlobalLock() == hasLock) {
       IntPtr value = Marshal.AllocHGlobal(128);
-      Module1.__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(value.ToPointer());
+      Module1.__onexitbegin_app_domain = (void**)EncodePointer(value.ToPointer());
       Module1.__onexitend_app_domain = Module1.__onexitbegin_app_domain;
       Module1.__exit_list_size_app_domain = 32u;
     }

@@ -1,0 +1,235 @@
+/*
+ * Stand-in for the Win32 (KERNEL32.dll) and C runtime (MSVCR100.dll) functions that the module calls,
+ * and for the OS layer (xnOS*) and allocator that were linked into it. Part of the stand-in library
+ * that the assembly's .dll.config maps those DLL names to. Every block the module addresses through a
+ * 32-bit int lies below 2 GiB, so the allocator hands out only such memory.
+ */
+#define _GNU_SOURCE
+#include <errno.h>
+#include <pthread.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/mman.h>
+#include <time.h>
+
+#define HEADER 16
+
+void* NativeAlloc(uint32_t size) {
+  size_t total = (size_t)size + HEADER;
+#ifdef MAP_32BIT
+  char* block = mmap(NULL, total, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_32BIT, -1, 0);
+#else
+  static uintptr_t hint = 0x10000000;
+  char* block = MAP_FAILED;
+  for (; block == MAP_FAILED && hint + total < 0x80000000u; hint += 0x10000) {
+    block = mmap((void*)hint, total, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_FIXED_NOREPLACE, -1, 0);
+  }
+#endif
+  if (block == MAP_FAILED) {
+    return NULL;
+  }
+  *(size_t*)block = total;
+  return block + HEADER;
+}
+
+void NativeFree(void* pointer) {
+  if (pointer != NULL) {
+    char* block = (char*)pointer - HEADER;
+    munmap(block, *(size_t*)block);
+  }
+}
+
+void* new(uint32_t size) { return NativeAlloc(size); }
+void delete(void* pointer) { NativeFree(pointer); }
+
+void xnOSMemCopy(void* destination, const void* source, uint32_t size) { memmove(destination, source, size); }
+void xnOSMemSet(void* destination, uint8_t value, uint32_t size) { memset(destination, value, size); }
+
+/* Pointers are kept XORed with a secret chosen when the library loads. */
+static uintptr_t pointer_secret;
+__attribute__((constructor)) static void choose_secret(void) {
+  struct timespec now;
+  clock_gettime(CLOCK_REALTIME, &now);
+  pointer_secret = ((uintptr_t)now.tv_nsec * 2654435761u) ^ (uintptr_t)&now ^ 0x5a5a5a5a;
+}
+void* EncodePointer(void* pointer) { return (void*)((uintptr_t)pointer ^ pointer_secret); }
+void* DecodePointer(void* pointer) { return (void*)((uintptr_t)pointer ^ pointer_secret); }
+void* _encoded_null(void) { return EncodePointer(NULL); }
+
+void _cexit(void) { fflush(NULL); }
+
+/* Between the module's 2-byte char and 1-byte strings; count 0xFFFFFFFF truncates to fit. */
+#define TRUNCATE 0xFFFFFFFFu
+#define STRUNCATE 80
+int mbstowcs_s(uint32_t* converted, uint16_t* destination, uint32_t destinationSize, const char* source, uint32_t count) {
+  uint32_t n = 0;
+  int result = 0;
+  while (n < count && source[n] != 0) n++;
+  if (n >= destinationSize) {
+    if (count != TRUNCATE || destinationSize == 0) {
+      if (destinationSize > 0) destination[0] = 0;
+      return ERANGE;
+    }
+    n = destinationSize - 1;
+    result = STRUNCATE;
+  }
+  for (uint32_t i = 0; i < n; i++) destination[i] = (unsigned char)source[i];
+  destination[n] = 0;
+  if (converted != NULL) *converted = n + 1;
+  return result;
+}
+
+int wcstombs_s(uint32_t* converted, char* destination, uint32_t destinationSize, const uint16_t* source, uint32_t count) {
+  uint32_t n = 0;
+  int result = 0;
+  while (n < count && source[n] != 0) n++;
+  if (n >= destinationSize) {
+    if (count != TRUNCATE || destinationSize == 0) {
+      if (destinationSize > 0) destination[0] = 0;
+      return ERANGE;
+    }
+    n = destinationSize - 1;
+    result = STRUNCATE;
+  }
+  for (uint32_t i = 0; i < n; i++) destination[i] = source[i] < 0x80 ? (char)source[i] : '?';
+  destination[n] = 0;
+  if (converted != NULL) *converted = n + 1;
+  return result;
+}
+
+/* Events and threads: handles that the module keeps in 4-byte slots, so they come from NativeAlloc. */
+typedef struct {
+  pthread_mutex_t mutex;
+  pthread_cond_t cond;
+  int manualReset;
+  int signaled;
+} event;
+
+static void deadline_after(struct timespec* deadline, uint32_t milliseconds) {
+  clock_gettime(CLOCK_REALTIME, deadline);
+  deadline->tv_sec += milliseconds / 1000;
+  deadline->tv_nsec += (long)(milliseconds % 1000) * 1000000;
+  if (deadline->tv_nsec >= 1000000000) {
+    deadline->tv_sec++;
+    deadline->tv_nsec -= 1000000000;
+  }
+}
+
+void* CreateEventA(void* attributes, int manualReset, int initialState, const char* name) {
+  event* e = NativeAlloc(sizeof(event));
+  if (e == NULL) return NULL;
+  pthread_mutex_init(&e->mutex, NULL);
+  pthread_cond_init(&e->cond, NULL);
+  e->manualReset = manualReset;
+  e->signaled = initialState;
+  return e;
+}
+
+int SetEvent(void* handle) {
+  event* e = handle;
+  pthread_mutex_lock(&e->mutex);
+  e->signaled = 1;
+  pthread_cond_broadcast(&e->cond);
+  pthread_mutex_unlock(&e->mutex);
+  return 1;
+}
+
+#define WAIT_TIMEOUT 258u
+#define INFINITE 0xFFFFFFFFu
+uint32_t WaitForSingleObject(void* handle, uint32_t milliseconds) {
+  event* e = handle;
+  struct timespec deadline;
+  int timedOut = 0;
+  deadline_after(&deadline, milliseconds);
+  pthread_mutex_lock(&e->mutex);
+  while (!e->signaled && !timedOut) {
+    if (milliseconds == INFINITE) {
+      pthread_cond_wait(&e->cond, &e->mutex);
+    } else {
+      timedOut = pthread_cond_timedwait(&e->cond, &e->mutex, &deadline) == ETIMEDOUT;
+    }
+  }
+  int signaled = e->signaled;
+  if (signaled && !e->manualReset) e->signaled = 0;
+  pthread_mutex_unlock(&e->mutex);
+  return signaled ? 0 : WAIT_TIMEOUT;
+}
+
+int CloseHandle(void* handle) {
+  event* e = handle;
+  if (e == NULL) return 0;
+  pthread_cond_destroy(&e->cond);
+  pthread_mutex_destroy(&e->mutex);
+  NativeFree(e);
+  return 1;
+}
+
+typedef uint32_t (*thread_proc)(void*);
+typedef struct {
+  pthread_t thread;
+  pthread_mutex_t mutex;
+  pthread_cond_t cond;
+  thread_proc proc;
+  void* param;
+  int done;
+  int closed;
+} thread;
+
+static void* thread_main(void* argument) {
+  thread* t = argument;
+  t->proc(t->param);
+  pthread_mutex_lock(&t->mutex);
+  t->done = 1;
+  int closed = t->closed;
+  pthread_cond_broadcast(&t->cond);
+  pthread_mutex_unlock(&t->mutex);
+  if (closed) NativeFree(t); /* closed before it ended: the thread frees its own handle */
+  return NULL;
+}
+
+#define XN_STATUS_OK 0
+#define XN_STATUS_ERROR 0x10001
+#define XN_STATUS_OS_THREAD_TIMEOUT 0x20045
+int xnOSCreateThread(thread_proc proc, void* param, void** threadHandle) {
+  thread* t = NativeAlloc(sizeof(thread));
+  if (t == NULL) return XN_STATUS_ERROR;
+  pthread_mutex_init(&t->mutex, NULL);
+  pthread_cond_init(&t->cond, NULL);
+  t->proc = proc;
+  t->param = param;
+  if (pthread_create(&t->thread, NULL, thread_main, t) != 0) {
+    NativeFree(t);
+    return XN_STATUS_ERROR;
+  }
+  pthread_detach(t->thread);
+  *threadHandle = t;
+  return XN_STATUS_OK;
+}
+
+int xnOSWaitForThreadExit(void* threadHandle, uint32_t milliseconds) {
+  thread* t = threadHandle;
+  struct timespec deadline;
+  int timedOut = 0;
+  deadline_after(&deadline, milliseconds);
+  pthread_mutex_lock(&t->mutex);
+  while (!t->done && !timedOut) {
+    timedOut = pthread_cond_timedwait(&t->cond, &t->mutex, &deadline) == ETIMEDOUT;
+  }
+  int done = t->done;
+  pthread_mutex_unlock(&t->mutex);
+  return done ? XN_STATUS_OK : XN_STATUS_OS_THREAD_TIMEOUT;
+}
+
+int xnOSCloseThread(void** threadHandle) {
+  thread* t = *threadHandle;
+  if (t == NULL) return XN_STATUS_ERROR;
+  pthread_mutex_lock(&t->mutex);
+  int done = t->done;
+  t->closed = 1;
+  pthread_mutex_unlock(&t->mutex);
+  if (done) NativeFree(t);
+  *threadHandle = NULL;
+  return XN_STATUS_OK;
+}
