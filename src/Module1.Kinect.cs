@@ -92,15 +92,13 @@ internal partial class Module1 {
     // Colour (which also carries IR) and depth.
     ((delegate* unmanaged[Stdcall]<INuiSensor*, uint, int>)NuiVtable(sensor)[(int)INuiSensor.Slot.NuiInitialize])(sensor, 0x22u);
     *(int*)((int)t + 24) = 3;
-    *(int*)((int)t + 28) = (int)OniSensorType.ONI_SENSOR_COLOR;
-    *(int*)((int)t + 32) = *(int*)((int)Module1.colorVideoModes + 8);
-    *(int*)((int)t + 36) = *(int*)((int)Module1.colorVideoModes + 4);
-    *(int*)((int)t + 40) = (int)OniSensorType.ONI_SENSOR_DEPTH;
-    *(int*)((int)t + 44) = *(int*)((int)Module1.depthVideoModes + 8);
-    *(int*)((int)t + 48) = *(int*)((int)Module1.depthVideoModes + 4);
-    *(int*)((int)t + 52) = (int)OniSensorType.ONI_SENSOR_IR;
-    *(int*)((int)t + 56) = *(int*)((int)Module1.irVideoModes + 8);
-    *(int*)((int)t + 60) = *(int*)((int)Module1.irVideoModes + 4);
+    int[] modes = { (int)Module1.colorVideoModes, (int)Module1.depthVideoModes, (int)Module1.irVideoModes };
+    for (int i = 0; i < 3; i++) {
+      // Sensor types colour 2, depth 3, IR 1.
+      *(int*)((int)t + 28 + i * 12) = (i + 1) % 3 + 1;
+      *(int*)((int)t + 32 + i * 12) = *(int*)(modes[i] + 8);
+      *(int*)((int)t + 36 + i * 12) = *(int*)(modes[i] + 4);
+    }
     return t;
   }
 
@@ -184,6 +182,8 @@ internal partial class Module1 {
     *(int*)((int)t + 8) = (int)sensorType;
     *(int*)((int)t + 24) = impl;
     xnOSMemCopy((void*)((int)t + 28), (void*)(impl + 48), 16u);
+    // Colour and IR share an impl, so the pixel format is the stream's own.
+    *(int*)((int)t + 28) = sensorType == OniSensorType.ONI_SENSOR_IR ? 202 : sensorType == OniSensorType.ONI_SENSOR_COLOR ? 200 : 100;
     lock (Module1.streamListLock) {
       uint count = (uint)*(int*)(impl + 24);
       if (SetArraySize((xnl.v*)(impl + 16), count + 1) != 0) {
@@ -331,7 +331,8 @@ internal partial class Module1 {
     oni.driver.StreamServices* services = (oni.driver.StreamServices*)*(int*)((int)t + 4);
     int impl = *(int*)((int)t + 24);
     int sensorType = *(int*)((int)t + 8);
-    int sourceUnitSize = sensorType == (int)OniSensorType.ONI_SENSOR_COLOR ? 4 : 2;
+    bool color = sensorType == (int)OniSensorType.ONI_SENSOR_COLOR;
+    int sourceUnitSize = color ? 4 : 2;
     void* texture = *(void**)((byte*)nuiFrame + 24);
     byte* rect = stackalloc byte[16];
     ((delegate* unmanaged[Stdcall]<void*, uint, byte*, void*, uint, int>)NuiVtable(texture)[(int)INuiFrameTexture.Slot.LockRect])(texture, 0u, rect, null, 0u);
@@ -360,7 +361,7 @@ internal partial class Module1 {
     if (frame == null) {
       return;
     }
-    DepthKinectStream_populateFrameImageMetadata((kinect_device.DepthKinectStream*)t, frame, sensorType == (int)OniSensorType.ONI_SENSOR_COLOR ? 3 : 2);
+    DepthKinectStream_populateFrameImageMetadata((kinect_device.DepthKinectStream*)t, frame, color ? 3 : 2);
     int stride = *(int*)((int)frame + 64);
     fixed (ushort* mapped = registered) {
       byte* bits = mapped != null ? (byte*)mapped : *(byte**)(rect + 8);
@@ -368,7 +369,7 @@ internal partial class Module1 {
         byte* source = bits + (y + *(int*)((int)frame + 60)) * pitch + *(int*)((int)frame + 56) * sourceUnitSize;
         byte* target = (byte*)(*(int*)((int)frame + 4) + y * stride);
         for (int x = 0; x < *(int*)((int)frame + 28); x++) {
-          if (sensorType == (int)OniSensorType.ONI_SENSOR_COLOR) {
+          if (color) {
             target[x * 3] = source[x * 4 + 2];
             target[x * 3 + 1] = source[x * 4 + 1];
             target[x * 3 + 2] = source[x * 4];
@@ -422,8 +423,8 @@ internal partial class Module1 {
     switch (propertyId) {
       case 0:
         // A window that leaves the frame is refused, as the frames are read through it.
-        if (dataSize != 20 || (*(int*)data != 0 && (*(int*)((int)data + 4) < 0 || *(int*)((int)data + 8) < 0 || *(int*)((int)data + 12) <= 0 || *(int*)((int)data + 16) <= 0
-            || *(int*)((int)data + 4) + *(int*)((int)data + 12) > *(int*)((int)t + 32) || *(int*)((int)data + 8) + *(int*)((int)data + 16) > *(int*)((int)t + 36)))) {
+        int* crop = (int*)data;
+        if (dataSize != 20 || (crop[0] != 0 && (crop[1] < 0 || crop[2] < 0 || crop[3] <= 0 || crop[4] <= 0 || crop[1] + crop[3] > *(int*)((int)t + 32) || crop[2] + crop[4] > *(int*)((int)t + 36)))) {
           return OniStatus.ONI_STATUS_BAD_PARAMETER;
         }
         xnOSMemCopy((void*)((int)t + 44), data, 20u);
@@ -446,35 +447,35 @@ internal partial class Module1 {
     }
   }
 
-  internal static unsafe void* KinectStreamImpl_getColorCameraSettings(int impl) {
+  /// <summary>The sensor's colour camera settings object, and its member in the given slot.</summary>
+  internal static unsafe void* KinectStreamImpl_cameraSetting(int impl, INuiColorCameraSettings.Slot slot, void** pSettings) {
     INuiSensor* sensor = (INuiSensor*)*(int*)impl;
-    void* settings = null;
-    ((delegate* unmanaged[Stdcall]<INuiSensor*, void**, int>)NuiVtable(sensor)[(int)INuiSensor.Slot.NuiGetColorCameraSettings])(sensor, &settings);
-    return settings;
+    ((delegate* unmanaged[Stdcall]<INuiSensor*, void**, int>)NuiVtable(sensor)[(int)INuiSensor.Slot.NuiGetColorCameraSettings])(sensor, pSettings);
+    return NuiVtable(*pSettings)[(int)slot];
   }
 
   internal static unsafe OniStatus ro(int impl, int* pValue) {
-    void* settings = KinectStreamImpl_getColorCameraSettings(impl);
-    int hr = ((delegate* unmanaged[Stdcall]<void*, int*, int>)NuiVtable(settings)[(int)INuiColorCameraSettings.Slot.GetAutoWhiteBalance])(settings, pValue);
-    return hr < 0 ? OniStatus.ONI_STATUS_ERROR : OniStatus.ONI_STATUS_OK;
+    void* settings;
+    void* get = KinectStreamImpl_cameraSetting(impl, INuiColorCameraSettings.Slot.GetAutoWhiteBalance, &settings);
+    return ((delegate* unmanaged[Stdcall]<void*, int*, int>)get)(settings, pValue) < 0 ? OniStatus.ONI_STATUS_ERROR : OniStatus.ONI_STATUS_OK;
   }
 
   internal static unsafe OniStatus rq(int impl, int* pValue) {
-    void* settings = KinectStreamImpl_getColorCameraSettings(impl);
-    int hr = ((delegate* unmanaged[Stdcall]<void*, int*, int>)NuiVtable(settings)[(int)INuiColorCameraSettings.Slot.GetAutoExposure])(settings, pValue);
-    return hr < 0 ? OniStatus.ONI_STATUS_ERROR : OniStatus.ONI_STATUS_OK;
+    void* settings;
+    void* get = KinectStreamImpl_cameraSetting(impl, INuiColorCameraSettings.Slot.GetAutoExposure, &settings);
+    return ((delegate* unmanaged[Stdcall]<void*, int*, int>)get)(settings, pValue) < 0 ? OniStatus.ONI_STATUS_ERROR : OniStatus.ONI_STATUS_OK;
   }
 
   internal static unsafe OniStatus rn(int impl, int value) {
-    void* settings = KinectStreamImpl_getColorCameraSettings(impl);
-    int hr = ((delegate* unmanaged[Stdcall]<void*, int, int>)NuiVtable(settings)[(int)INuiColorCameraSettings.Slot.SetAutoWhiteBalance])(settings, value);
-    return hr < 0 ? OniStatus.ONI_STATUS_ERROR : OniStatus.ONI_STATUS_OK;
+    void* settings;
+    void* set = KinectStreamImpl_cameraSetting(impl, INuiColorCameraSettings.Slot.SetAutoWhiteBalance, &settings);
+    return ((delegate* unmanaged[Stdcall]<void*, int, int>)set)(settings, value) < 0 ? OniStatus.ONI_STATUS_ERROR : OniStatus.ONI_STATUS_OK;
   }
 
   internal static unsafe OniStatus rp(int impl, int value) {
-    void* settings = KinectStreamImpl_getColorCameraSettings(impl);
-    int hr = ((delegate* unmanaged[Stdcall]<void*, int, int>)NuiVtable(settings)[(int)INuiColorCameraSettings.Slot.SetAutoExposure])(settings, value);
-    return hr < 0 ? OniStatus.ONI_STATUS_ERROR : OniStatus.ONI_STATUS_OK;
+    void* settings;
+    void* set = KinectStreamImpl_cameraSetting(impl, INuiColorCameraSettings.Slot.SetAutoExposure, &settings);
+    return ((delegate* unmanaged[Stdcall]<void*, int, int>)set)(settings, value) < 0 ? OniStatus.ONI_STATUS_ERROR : OniStatus.ONI_STATUS_OK;
   }
 
   /// <summary>Depth pixel to colour pixel through the sensor's mapping, at the impl's depth

@@ -6,15 +6,10 @@ using System.Reflection;
 using b;
 
 internal partial class Module1 {
-  [FixedAddressValueType]
   internal static bool kt;
-  [FixedAddressValueType]
   internal static bool ku;
-  [FixedAddressValueType]
   internal static bool kv;
-  [FixedAddressValueType]
   internal static int kw;
-  [FixedAddressValueType]
   internal static bool kz;
   [FixedAddressValueType]
   internal static __enative_startup_state __native_startup_state;

@@ -39,19 +39,13 @@ namespace b {
     }
 
     internal void AddHandler(EventHandler handler) {
-      lock (handlers) {
-        handlers.Add(handler);
-      }
+      handlers.Add(handler);
     }
 
+    /// <summary>The newest handler runs first, so uninitialization mirrors initialization.</summary>
     private void Uninitialize(object source, EventArgs arguments) {
-      EventHandler[] toRun;
-      lock (handlers) {
-        toRun = handlers.ToArray();
-      }
-      // The newest handler runs first, so uninitialization mirrors the order of initialization.
-      for (int i = toRun.Length - 1; i >= 0; i--) {
-        toRun[i](source, arguments);
+      for (int i = handlers.Count - 1; i >= 0; i--) {
+        handlers[i](source, arguments);
       }
     }
   }

@@ -20,7 +20,6 @@ typedef int32_t HRESULT;
 #define E_INVALIDARG ((HRESULT)0x80070057)
 #define E_NUI_NOTCONNECTED ((HRESULT)0x8007048F)
 #define E_NUI_DEVICE_NOT_READY ((HRESULT)0x80070015)
-#define E_NUI_FRAME_NO_DATA ((HRESULT)0x83010001)
 #define MAX_SENSORS 8
 #define FRAME_MILLISECONDS 33
 
@@ -46,7 +45,7 @@ typedef struct image_stream {
 typedef struct { const void* const* vtable; int32_t autoWhiteBalance, autoExposure; } camera_settings;
 typedef struct {
   const void* const* vtable;
-  int index, present, initialized;
+  int present, initialized;
   camera_settings settings;
   image_stream streams[3];
   uint16_t name[32];
@@ -199,7 +198,6 @@ static sensor* sensor_at(int index) {
     sensor* s = NativeAlloc(sizeof(sensor));
     char name[32];
     s->vtable = sensorVtable;
-    s->index = index;
     s->present = 1;
     s->settings.vtable = settingsVtable;
     s->settings.autoWhiteBalance = s->settings.autoExposure = 1;

@@ -62,41 +62,28 @@ void _cexit(void) { fflush(NULL); }
 
 /* Between the module's 2-byte char and 1-byte strings; count 0xFFFFFFFF truncates to fit. */
 #define TRUNCATE 0xFFFFFFFFu
-#define STRUNCATE 80
-int mbstowcs_s(uint32_t* converted, uint16_t* destination, uint32_t destinationSize, const char* source, uint32_t count) {
+static int convert(uint32_t* converted, void* destination, int wide, uint32_t destinationSize, const void* source, uint32_t count) {
   uint32_t n = 0;
   int result = 0;
-  while (n < count && source[n] != 0) n++;
+#define AT(text, wideText, i) ((wideText) ? ((const uint16_t*)(text))[i] : ((const unsigned char*)(text))[i])
+  while (n < count && AT(source, !wide, n) != 0) n++;
   if (n >= destinationSize) {
-    if (count != TRUNCATE || destinationSize == 0) {
-      if (destinationSize > 0) destination[0] = 0;
-      return ERANGE;
-    }
-    n = destinationSize - 1;
-    result = STRUNCATE;
+    if (count != TRUNCATE || destinationSize == 0) n = 0, result = ERANGE;
+    else n = destinationSize - 1, result = 80; /* STRUNCATE */
   }
-  for (uint32_t i = 0; i < n; i++) destination[i] = (unsigned char)source[i];
-  destination[n] = 0;
-  if (converted != NULL) *converted = n + 1;
+  for (uint32_t i = 0; i <= n; i++) {
+    unsigned c = i < n ? AT(source, !wide, i) : 0;
+    if (wide) ((uint16_t*)destination)[i] = (uint16_t)c;
+    else ((char*)destination)[i] = c < 0x80 ? (char)c : '?';
+  }
+  if (converted != NULL && result != ERANGE) *converted = n + 1;
   return result;
 }
-
+int mbstowcs_s(uint32_t* converted, uint16_t* destination, uint32_t destinationSize, const char* source, uint32_t count) {
+  return convert(converted, destination, 1, destinationSize, source, count);
+}
 int wcstombs_s(uint32_t* converted, char* destination, uint32_t destinationSize, const uint16_t* source, uint32_t count) {
-  uint32_t n = 0;
-  int result = 0;
-  while (n < count && source[n] != 0) n++;
-  if (n >= destinationSize) {
-    if (count != TRUNCATE || destinationSize == 0) {
-      if (destinationSize > 0) destination[0] = 0;
-      return ERANGE;
-    }
-    n = destinationSize - 1;
-    result = STRUNCATE;
-  }
-  for (uint32_t i = 0; i < n; i++) destination[i] = source[i] < 0x80 ? (char)source[i] : '?';
-  destination[n] = 0;
-  if (converted != NULL) *converted = n + 1;
-  return result;
+  return convert(converted, destination, 0, destinationSize, source, count);
 }
 
 /* Events and threads: handles that the module keeps in 4-byte slots, so they come from NativeAlloc. */

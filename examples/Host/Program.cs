@@ -9,7 +9,6 @@ using kinect_device;
 internal sealed class HostFrame {
   internal int SensorType, FrameIndex, Width, Height, Stride, Cropped, OriginX, OriginY;
   internal int[] VideoMode;
-  internal long Timestamp;
   internal byte[] Data;
 
   internal ushort Pixel16(int x, int y) => BitConverter.ToUInt16(Data, y * Stride + x * 2);
@@ -111,7 +110,7 @@ internal static unsafe class Host {
   private static void NewFrame(void* cookie, StreamBase* stream, OniFrame* frame) {
     int* f = (int*)frame;
     var seen = new HostFrame {
-      SensorType = f[2], Timestamp = *(long*)(f + 4), FrameIndex = f[6], Width = f[7], Height = f[8],
+      SensorType = f[2], FrameIndex = f[6], Width = f[7], Height = f[8],
       VideoMode = new[] { f[9], f[10], f[11], f[12] }, Cropped = f[13], OriginX = f[14], OriginY = f[15], Stride = f[16],
       Data = new byte[f[0]],
     };
@@ -155,9 +154,7 @@ internal static unsafe class Program {
       Console.WriteLine($"{type} stream: start {Host.Start(stream)}");
       for (int i = 0; i < 3 && frames.TryTake(out HostFrame frame, 5000); i++) {
         int x = frame.Width / 2, y = frame.Height / 2;
-        string centre = type == OniSensorType.ONI_SENSOR_COLOR
-          ? $"rgb {frame.Data[y * frame.Stride + x * 3]},{frame.Data[y * frame.Stride + x * 3 + 1]},{frame.Data[y * frame.Stride + x * 3 + 2]}"
-          : $"{frame.Pixel16(x, y)}";
+        string centre = type == OniSensorType.ONI_SENSOR_COLOR ? "rgb " + BitConverter.ToString(frame.Data, y * frame.Stride + x * 3, 3) : $"{frame.Pixel16(x, y)}";
         Console.WriteLine($"  frame {frame.FrameIndex}: {frame.Width}x{frame.Height}, stride {frame.Stride}, centre {centre}");
       }
       Host.Stop(stream);
