@@ -435,7 +435,7 @@ internal partial class Module1 {
         }
         xnOSMemCopy((void*)((int)t + 28), data, 16u);
         kinect_device.KinectStreamImpl* impl = (kinect_device.KinectStreamImpl*)*(int*)((int)t + 24);
-        KinectStreamImpl_setVideoMode(impl, (OniVideoMode*)data);
+        KinectStreamImpl_setVideoMode(impl, (OniVideoMode*)((int)t + 28));
         // A running impl reopens the sensor stream at the new mode.
         if (*(int*)((int)impl + 4) != 0) {
           KinectStreamImpl_stop(impl);
