@@ -125,20 +125,25 @@ int SetEvent(void* handle) {
 
 #define WAIT_TIMEOUT 258u
 #define INFINITE 0xFFFFFFFFu
-uint32_t WaitForSingleObject(void* handle, uint32_t milliseconds) {
-  event* e = handle;
+/* With the mutex held: waits until *flag is set or the time runs out (INFINITE: no limit). */
+static int wait_for(pthread_mutex_t* mutex, pthread_cond_t* cond, const int* flag, uint32_t milliseconds) {
   struct timespec deadline;
   int timedOut = 0;
   deadline_after(&deadline, milliseconds);
-  pthread_mutex_lock(&e->mutex);
-  while (!e->signaled && !timedOut) {
+  while (!*flag && !timedOut) {
     if (milliseconds == INFINITE) {
-      pthread_cond_wait(&e->cond, &e->mutex);
+      pthread_cond_wait(cond, mutex);
     } else {
-      timedOut = pthread_cond_timedwait(&e->cond, &e->mutex, &deadline) == ETIMEDOUT;
+      timedOut = pthread_cond_timedwait(cond, mutex, &deadline) == ETIMEDOUT;
     }
   }
-  int signaled = e->signaled;
+  return *flag;
+}
+
+uint32_t WaitForSingleObject(void* handle, uint32_t milliseconds) {
+  event* e = handle;
+  pthread_mutex_lock(&e->mutex);
+  int signaled = wait_for(&e->mutex, &e->cond, &e->signaled, milliseconds);
   if (signaled && !e->manualReset) e->signaled = 0;
   pthread_mutex_unlock(&e->mutex);
   return signaled ? 0 : WAIT_TIMEOUT;
@@ -197,14 +202,8 @@ int xnOSCreateThread(thread_proc proc, void* param, void** threadHandle) {
 
 int xnOSWaitForThreadExit(void* threadHandle, uint32_t milliseconds) {
   thread* t = threadHandle;
-  struct timespec deadline;
-  int timedOut = 0;
-  deadline_after(&deadline, milliseconds);
   pthread_mutex_lock(&t->mutex);
-  while (!t->done && !timedOut) {
-    timedOut = pthread_cond_timedwait(&t->cond, &t->mutex, &deadline) == ETIMEDOUT;
-  }
-  int done = t->done;
+  int done = wait_for(&t->mutex, &t->cond, &t->done, milliseconds);
   pthread_mutex_unlock(&t->mutex);
   return done ? XN_STATUS_OK : XN_STATUS_OS_THREAD_TIMEOUT;
 }
