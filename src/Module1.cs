@@ -1079,7 +1079,7 @@ internal partial class Module1 {
                 *__pexit_list_size = listSize + (512u < listSize ? 512u : listSize);
               } catch (System.OutOfMemoryException) {
                 // If the larger block cannot be allocated, a much smaller growth is tried instead.
-                IntPtr block = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*__pexit_list_size * 4 + 8)));
+                IntPtr block = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*__pexit_list_size * 4 + 16)));
                 // end − begin is computed from the old pointers before begin is replaced. Swapping
                 // the two assignments would break the offset.
                 end = (void**)((byte*)block.ToPointer() + ((byte*)end - (byte*)begin));
