@@ -124,18 +124,13 @@ int SetEvent(void* handle) {
 }
 
 #define WAIT_TIMEOUT 258u
-#define INFINITE 0xFFFFFFFFu
-/* With the mutex held: waits until *flag is set or the time runs out (INFINITE: no limit). */
+/* With the mutex held: waits until *flag is set or the time runs out. */
 static int wait_for(pthread_mutex_t* mutex, pthread_cond_t* cond, const int* flag, uint32_t milliseconds) {
   struct timespec deadline;
   int timedOut = 0;
   deadline_after(&deadline, milliseconds);
   while (!*flag && !timedOut) {
-    if (milliseconds == INFINITE) {
-      pthread_cond_wait(cond, mutex);
-    } else {
-      timedOut = pthread_cond_timedwait(cond, mutex, &deadline) == ETIMEDOUT;
-    }
+    timedOut = pthread_cond_timedwait(cond, mutex, &deadline) == ETIMEDOUT;
   }
   return *flag;
 }

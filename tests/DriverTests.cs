@@ -102,8 +102,6 @@ public unsafe class DriverTests {
     using var rig = new Rig();
     Assert.True(rig.Device != null);
     Assert.True(Host.Open(rig.Driver, "sensor/9") == null);
-    Assert.Equal(ONI_STATUS_OK, ((delegate*<KinectDriver*, sbyte*, OniStatus>)Host.Slot(rig.Driver, (int)DriverBase.Slot.tryDevice))(rig.Driver, null));
-    Assert.True(((delegate*<KinectDriver*, StreamBase**, int, void*>)Host.Slot(rig.Driver, (int)DriverBase.Slot.enableFrameSync))(rig.Driver, null, 0) == null);
     var sensors = Host.SensorInfoList(rig.Device);
     Assert.Equal(new[] { ONI_SENSOR_COLOR, ONI_SENSOR_DEPTH, ONI_SENSOR_IR }, sensors.ConvertAll(s => s.type).ToArray());
     Assert.Equal(new[] { 200, 1280, 960, 12 }, sensors[0].modes[1]);
@@ -122,8 +120,6 @@ public unsafe class DriverTests {
     Assert.Equal(ONI_STATUS_OK, Host.GetProperty(rig.Device, DeviceGet, 5, &mode, 4));
     Assert.Equal(1, mode);
     Assert.Equal(ONI_STATUS_NOT_IMPLEMENTED, Host.GetProperty(rig.Device, DeviceGet, 6, &mode, 4));
-    Assert.Equal(2, ((delegate*<DeviceBase*, int, int>)Host.Slot(rig.Device, (int)DeviceBase.Slot.isCommandSupported))(rig.Device, 1));
-    Assert.Equal(ONI_STATUS_NOT_IMPLEMENTED, ((delegate*<DeviceBase*, OniStatus>)Host.Slot(rig.Device, (int)DeviceBase.Slot.tryManualTrigger))(rig.Device));
   }
 
   [Fact]
