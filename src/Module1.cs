@@ -259,17 +259,12 @@ internal partial class Module1 {
   }
 
   internal static unsafe int ColorKinectStream_isPropertySupported(kinect_device.ColorKinectStream* t, int propertyId) {
-    int returnValue;
-    unchecked {
-      // With the unsigned subtraction, only 100 and 101 pass. Ids below 100 wrap to large values
-      // and fail, for example 99 becomes 0xFFFFFFFF.
-      if ((uint)(propertyId - 100) <= 1u) {
-        returnValue = 1;
-      } else {
-        returnValue = BaseKinectStream_isPropertySupported((kinect_device.BaseKinectStream*)t, propertyId);
-      }
+    // With the unsigned subtraction, only 100 and 101 pass. Ids below 100 wrap to large values
+    // and fail, for example 99 becomes 0xFFFFFFFF.
+    if ((uint)(propertyId - 100) <= 1u) {
+      return 1;
     }
-    return returnValue;
+    return BaseKinectStream_isPropertySupported((kinect_device.BaseKinectStream*)t, propertyId);
   }
 
   /// <summary>
@@ -277,15 +272,7 @@ internal partial class Module1 {
   /// and 10000 becomes 0.
   /// </summary>
   internal static ushort filterReliableDepthValue(ushort value) {
-    int returnValue;
-    unchecked {
-      if (value < 10000u) {
-        returnValue = value;
-      } else {
-        returnValue = 0;
-      }
-    }
-    return (ushort)returnValue;
+    return value < 10000 ? value : (ushort)0;
   }
 
   /// <summary>
@@ -293,34 +280,27 @@ internal partial class Module1 {
   /// cropping flag and origin at 52 to 60, and the stride at 64.
   /// </summary>
   internal static unsafe void DepthKinectStream_populateFrameImageMetadata(kinect_device.DepthKinectStream* t, OniFrame* pFrame, int dataUnitSize) {
-    unchecked {
-      int* temp_ptr;
-      // When the flag at 44 is zero, the frame uses the full resolution, with the cropping flag
-      // and origin cleared. Otherwise it uses the size at 56 and 60 and the origin at 48 and 52.
-      if (*(int*)((int)t + 44) == 0) {
-        *(int*)((int)pFrame + 32) = *(int*)((int)t + 36);
-        // temp_ptr points at the frame width written in either branch. The stride below is
-        // computed from it, so both branches must set it before that line.
-        temp_ptr = (int*)((int)pFrame + 28);
-        *(int*)temp_ptr = *(int*)((int)t + 32);
-        *(int*)((int)pFrame + 60) = 0;
-        *(int*)((int)pFrame + 56) = 0;
-        *(int*)((int)pFrame + 52) = 0;
-      } else {
-        *(int*)((int)pFrame + 32) = *(int*)((int)t + 60);
-        // The stride is width times unit size. For example, 640 × 2 bytes gives 1280.
-        temp_ptr = (int*)((int)pFrame + 28);
-        *(int*)temp_ptr = *(int*)((int)t + 56);
-        *(int*)((int)pFrame + 56) = *(int*)((int)t + 48);
-        *(int*)((int)pFrame + 60) = *(int*)((int)t + 52);
-        *(int*)((int)pFrame + 52) = 1;
-      }
-      *(int*)((int)pFrame + 64) = *(int*)temp_ptr * dataUnitSize;
-      *(int*)((int)pFrame + 44) = *(int*)((int)t + 36);
-      *(int*)((int)pFrame + 40) = *(int*)((int)t + 32);
-      *(int*)((int)pFrame + 36) = *(int*)((int)t + 28);
-      *(int*)((int)pFrame + 48) = *(int*)((int)t + 40);
+    // When the flag at 44 is zero, the frame uses the full resolution, with the cropping flag
+    // and origin cleared. Otherwise it uses the size at 56 and 60 and the origin at 48 and 52.
+    if (*(int*)((int)t + 44) == 0) {
+      *(int*)((int)pFrame + 32) = *(int*)((int)t + 36);
+      *(int*)((int)pFrame + 28) = *(int*)((int)t + 32);
+      *(int*)((int)pFrame + 60) = 0;
+      *(int*)((int)pFrame + 56) = 0;
+      *(int*)((int)pFrame + 52) = 0;
+    } else {
+      *(int*)((int)pFrame + 32) = *(int*)((int)t + 60);
+      *(int*)((int)pFrame + 28) = *(int*)((int)t + 56);
+      *(int*)((int)pFrame + 56) = *(int*)((int)t + 48);
+      *(int*)((int)pFrame + 60) = *(int*)((int)t + 52);
+      *(int*)((int)pFrame + 52) = 1;
     }
+    // The stride is width times unit size. For example, 640 × 2 bytes gives 1280.
+    *(int*)((int)pFrame + 64) = *(int*)((int)pFrame + 28) * dataUnitSize;
+    *(int*)((int)pFrame + 44) = *(int*)((int)t + 36);
+    *(int*)((int)pFrame + 40) = *(int*)((int)t + 32);
+    *(int*)((int)pFrame + 36) = *(int*)((int)t + 28);
+    *(int*)((int)pFrame + 48) = *(int*)((int)t + 40);
   }
 
   internal static unsafe OniStatus DepthKinectStream_convertDepthToColorCoordinates(kinect_device.DepthKinectStream* t, oni.driver.StreamBase* colorStream, int depthX, int depthY, ushort depthZ, int* pColorX, int* pColorY) {
@@ -581,15 +561,9 @@ internal partial class Module1 {
   }
 
   internal static unsafe void KinectDriver_statusCallback(int hrStatus, char* instanceName, char* uniqueDeviceName, void* pUserData) {
-    byte hrSucceeded;
     // HRESULT convention: negative values are failures. pUserData is taken to be the KinectDriver
     // passed at registration.
-    if (hrStatus < 0) {
-      hrSucceeded = 0;
-    } else {
-      hrSucceeded = 1;
-    }
-    pv((kinect_device.KinectDriver*)pUserData, instanceName, hrSucceeded == 1);
+    pv((kinect_device.KinectDriver*)pUserData, instanceName, hrStatus >= 0);
   }
 
   internal static unsafe OniStatus StreamBase_setProperty(oni.driver.StreamBase* t, int property, void* data, int dataSize) {
@@ -710,35 +684,17 @@ internal partial class Module1 {
 
   [return: MarshalAs(UnmanagedType.U1)]
   internal static bool IsSafeForManagedCode() {
-    int temp_bool;
-    unchecked {
-      // uint.MaxValue marks a reason that was never set. If no DllMain reason was recorded,
-      // managed code is allowed.
-      if (Module1.__native_dllmain_reason == uint.MaxValue) {
-        temp_bool = 0;
-      } else {
-        temp_bool = 1;
-      }
-      if ((byte)temp_bool == 0) {
-        return true;
-      }
-      if (Module1.__native_vcclrit_reason == uint.MaxValue) {
-        temp_bool = 0;
-      } else {
-        temp_bool = 1;
-      }
-      if ((byte)temp_bool != 0) {
-        return true;
-      }
-      // Otherwise managed code is refused only while DllMain is handling process attach (1) or
-      // detach (0), where the loader lock is held.
-      if ((byte)(Module1.__native_dllmain_reason == 1u ? 1 : 0) == 0 && (byte)(Module1.__native_dllmain_reason == 0u ? 1 : 0) == 0) {
-        temp_bool = 1;
-      } else {
-        temp_bool = 0;
-      }
+    // uint.MaxValue marks a reason that was never set. If no DllMain reason was recorded,
+    // managed code is allowed.
+    if (Module1.__native_dllmain_reason == uint.MaxValue) {
+      return true;
     }
-    return (byte)temp_bool != 0;
+    if (Module1.__native_vcclrit_reason != uint.MaxValue) {
+      return true;
+    }
+    // Otherwise managed code is refused only while DllMain is handling process attach (1) or
+    // detach (0), where the loader lock is held.
+    return Module1.__native_dllmain_reason != 1u && Module1.__native_dllmain_reason != 0u;
   }
 
   internal static void ThrowNestedModuleLoadException(System.Exception innerException, System.Exception nestedException) {
@@ -773,17 +729,7 @@ internal partial class Module1 {
 
   [SecuritySafeCritical] [return: MarshalAs(UnmanagedType.U1)]
   internal static bool NeedsInitialization() {
-    int temp_bool;
-    if (si() && !kt) {
-      temp_bool = 1;
-    } else {
-      if (sj() && !kv && Module1.__native_startup_state == __enative_startup_state.__uninitialized) {
-        temp_bool = 1;
-      } else {
-        temp_bool = 0;
-      }
-    }
-    return (byte)temp_bool != 0;
+    return (si() && !kt) || (sj() && !kv && Module1.__native_startup_state == __enative_startup_state.__uninitialized);
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
@@ -957,9 +903,7 @@ internal partial class Module1 {
   internal static unsafe ValueType GetLockHandle() {
     // A null return means no lock has been constructed yet.
     if (Module1.atExitLock != null) {
-      IntPtr pth = new IntPtr(Module1.atExitLock);
-      ValueType returnThis = GCHandle.FromIntPtr(pth);
-      return returnThis;
+      return GCHandle.FromIntPtr(new IntPtr(Module1.atExitLock));
     }
     return null;
   }
@@ -972,13 +916,7 @@ internal partial class Module1 {
 
   [SecuritySafeCritical, DebuggerStepThrough] [return: MarshalAs(UnmanagedType.U1)]
   internal static bool IsLockInitialized() {
-    int temp_bool;
-    if (tr() == null) {
-      temp_bool = 0;
-    } else {
-      temp_bool = 1;
-    }
-    return (byte)temp_bool != 0;
+    return tr() != null;
   }
 
   [SecurityCritical, DebuggerStepThrough]
@@ -1109,9 +1047,8 @@ internal partial class Module1 {
 
   [DebuggerStepThrough, SecurityCritical]
   internal static unsafe int _initatexit_m() {
-    bool hasLock = true;
     int returnValue = 0;
-    if (AllocGlobalLock() == hasLock) {
+    if (AllocGlobalLock()) {
       // 128 bytes hold 32 four-byte entries, which matches the size of 32. begin equal to end
       // means the list is empty.
       IntPtr value = Marshal.AllocHGlobal(128);
@@ -1125,8 +1062,7 @@ internal partial class Module1 {
 
   [SecurityCritical, DebuggerStepThrough]
   internal static unsafe int _initatexit_app_domain() {
-    bool hasLock = true;
-    if (AllocGlobalLock() == hasLock) {
+    if (AllocGlobalLock()) {
       IntPtr value = Marshal.AllocHGlobal(128);
       Module1.__onexitbegin_app_domain = (void**)EncodePointer(value.ToPointer());
       Module1.__onexitend_app_domain = Module1.__onexitbegin_app_domain;
