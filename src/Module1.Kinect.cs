@@ -9,9 +9,9 @@ internal partial class Module1 {
   internal static unsafe void** ColorKinectStream_vtable;
   internal static unsafe void** DepthKinectStream_vtable;
   internal static unsafe void** IRKinectStream_vtable;
-  internal static unsafe xnl.w* colorVideoModes;
-  internal static unsafe xnl.w* depthVideoModes;
-  internal static unsafe xnl.w* irVideoModes;
+  internal static unsafe xnl.VideoModeArray* colorVideoModes;
+  internal static unsafe xnl.VideoModeArray* depthVideoModes;
+  internal static unsafe xnl.VideoModeArray* irVideoModes;
   /// <summary>Guards each impl's stream list and the streams' running flags against its thread.</summary>
   internal static readonly object streamListLock = new object();
   // Native code calls back through these; the fields keep the delegates alive.
@@ -48,7 +48,7 @@ internal partial class Module1 {
       INuiSensor* sensor = null;
       if (NuiCreateSensorByIndex(i, &sensor) >= 0) {
         void** vtable = NuiVtable(sensor);
-        pv(t, ((delegate* unmanaged[Stdcall]<INuiSensor*, char*>)vtable[(int)INuiSensor.Slot.NuiDeviceConnectionId])(sensor), true);
+        KinectDriver_statusUpdate(t, ((delegate* unmanaged[Stdcall]<INuiSensor*, char*>)vtable[(int)INuiSensor.Slot.NuiDeviceConnectionId])(sensor), true);
         ((delegate* unmanaged[Stdcall]<INuiSensor*, uint>)vtable[(int)INuiSensor.Slot.Release])(sensor);
       }
     }
@@ -71,7 +71,7 @@ internal partial class Module1 {
   }
 
   /// <summary>Reports the sensor to the host, its instance name as the device's uri.</summary>
-  internal static unsafe void pv(kinect_device.KinectDriver* t, char* instanceName, bool connected) {
+  internal static unsafe void KinectDriver_statusUpdate(kinect_device.KinectDriver* t, char* instanceName, bool connected) {
     OniDeviceInfo info;
     uint converted;
     xnOSMemSet(&info, 0, (uint)sizeof(OniDeviceInfo));
@@ -155,22 +155,22 @@ internal partial class Module1 {
     return OniStatus.ONI_STATUS_OK;
   }
 
-  internal static unsafe kinect_device.KinectStreamImpl* rd(kinect_device.KinectStreamImpl* t, int sensor, OniSensorType sensorType) {
+  internal static unsafe kinect_device.KinectStreamImpl* KinectStreamImpl_construct(kinect_device.KinectStreamImpl* t, int sensor, OniSensorType sensorType) {
     xnOSMemSet(t, 0, 68u);
     *(int*)t = sensor;
     KinectStreamImpl_setSensorType(t, sensorType);
     return t;
   }
 
-  internal static unsafe kinect_device.ColorKinectStream* ls(kinect_device.ColorKinectStream* t, int impl) {
+  internal static unsafe kinect_device.ColorKinectStream* ColorKinectStream_construct(kinect_device.ColorKinectStream* t, int impl) {
     return (kinect_device.ColorKinectStream*)BaseKinectStream_construct((kinect_device.BaseKinectStream*)t, impl, Module1.ColorKinectStream_vtable, OniSensorType.ONI_SENSOR_COLOR, 68u);
   }
 
-  internal static unsafe kinect_device.DepthKinectStream* ma(kinect_device.DepthKinectStream* t, int impl) {
+  internal static unsafe kinect_device.DepthKinectStream* DepthKinectStream_construct(kinect_device.DepthKinectStream* t, int impl) {
     return (kinect_device.DepthKinectStream*)BaseKinectStream_construct((kinect_device.BaseKinectStream*)t, impl, Module1.DepthKinectStream_vtable, OniSensorType.ONI_SENSOR_DEPTH, 100u);
   }
 
-  internal static unsafe kinect_device.IRKinectStream* mt(kinect_device.IRKinectStream* t, int impl) {
+  internal static unsafe kinect_device.IRKinectStream* IRKinectStream_construct(kinect_device.IRKinectStream* t, int impl) {
     return (kinect_device.IRKinectStream*)BaseKinectStream_construct((kinect_device.BaseKinectStream*)t, impl, Module1.IRKinectStream_vtable, OniSensorType.ONI_SENSOR_IR, 68u);
   }
 
@@ -186,7 +186,7 @@ internal partial class Module1 {
     *(int*)((int)t + 28) = sensorType == OniSensorType.ONI_SENSOR_IR ? 202 : sensorType == OniSensorType.ONI_SENSOR_COLOR ? 200 : 100;
     lock (Module1.streamListLock) {
       uint count = (uint)*(int*)(impl + 24);
-      if (SetArraySize((xnl.v*)(impl + 16), count + 1) != 0) {
+      if (SetArraySize((xnl.StreamArray*)(impl + 16), count + 1) != 0) {
         throw new OutOfMemoryException();
       }
       *(int*)(*(int*)(impl + 20) + (int)count * 4) = (int)t;
@@ -195,7 +195,7 @@ internal partial class Module1 {
   }
 
   /// <summary>The base destructor: stops the stream and detaches it from its impl.</summary>
-  internal static unsafe void qt(kinect_device.BaseKinectStream* t) {
+  internal static unsafe void BaseKinectStream_destroy(kinect_device.BaseKinectStream* t) {
     BaseKinectStream_stop(t);
     int impl = *(int*)((int)t + 24);
     lock (Module1.streamListLock) {
@@ -206,7 +206,7 @@ internal partial class Module1 {
           for (; i < count - 1; i++) {
             streams[i] = streams[i + 1];
           }
-          SetArraySize((xnl.v*)(impl + 16), (uint)(count - 1));
+          SetArraySize((xnl.StreamArray*)(impl + 16), (uint)(count - 1));
         }
       }
     }
@@ -297,7 +297,7 @@ internal partial class Module1 {
 
   /// <summary>The impl's loop while running: each frame goes to every running attached stream of
   /// the impl's sensor type.</summary>
-  internal static unsafe void rm(kinect_device.KinectStreamImpl* t) {
+  internal static unsafe void KinectStreamImpl_mainLoop(kinect_device.KinectStreamImpl* t) {
     INuiSensor* sensor = (INuiSensor*)*(int*)t;
     void** vtable = NuiVtable(sensor);
     _NUI_IMAGE_FRAME frame;
@@ -351,7 +351,7 @@ internal partial class Module1 {
         for (int x = 0; x < width; x++) {
           int colorX, colorY;
           ushort z = depth[y * width + x];
-          if (z != 0 && rr(impl, (oni.driver.StreamBase*)t, x, y, z, &colorX, &colorY) == OniStatus.ONI_STATUS_OK && (uint)colorX < (uint)width && (uint)colorY < (uint)height) {
+          if (z != 0 && KinectStreamImpl_convertDepthToColorCoordinates(impl, (oni.driver.StreamBase*)t, x, y, z, &colorX, &colorY) == OniStatus.ONI_STATUS_OK && (uint)colorX < (uint)width && (uint)colorY < (uint)height) {
             registered[colorY * width + colorX] = z;
           }
         }
@@ -391,7 +391,7 @@ internal partial class Module1 {
   }
 
   /// <summary>Properties 0 cropping, 1 and 2 the fields of view in radians, 3 the video mode.</summary>
-  internal static unsafe OniStatus qw(kinect_device.BaseKinectStream* t, int propertyId, void* data, int* pDataSize) {
+  internal static unsafe OniStatus BaseKinectStream_getProperty(kinect_device.BaseKinectStream* t, int propertyId, void* data, int* pDataSize) {
     bool color = *(int*)((int)t + 8) == (int)OniSensorType.ONI_SENSOR_COLOR;
     switch (propertyId) {
       case 0:
@@ -419,7 +419,7 @@ internal partial class Module1 {
     }
   }
 
-  internal static unsafe OniStatus qx(kinect_device.BaseKinectStream* t, int propertyId, void* data, int dataSize) {
+  internal static unsafe OniStatus BaseKinectStream_setProperty(kinect_device.BaseKinectStream* t, int propertyId, void* data, int dataSize) {
     switch (propertyId) {
       case 0:
         // A window that leaves the frame is refused, as the frames are read through it.
@@ -454,25 +454,25 @@ internal partial class Module1 {
     return NuiVtable(*pSettings)[(int)slot];
   }
 
-  internal static unsafe OniStatus ro(int impl, int* pValue) {
+  internal static unsafe OniStatus KinectStreamImpl_getAutoWhiteBalance(int impl, int* pValue) {
     void* settings;
     void* get = KinectStreamImpl_cameraSetting(impl, INuiColorCameraSettings.Slot.GetAutoWhiteBalance, &settings);
     return ((delegate* unmanaged[Stdcall]<void*, int*, int>)get)(settings, pValue) < 0 ? OniStatus.ONI_STATUS_ERROR : OniStatus.ONI_STATUS_OK;
   }
 
-  internal static unsafe OniStatus rq(int impl, int* pValue) {
+  internal static unsafe OniStatus KinectStreamImpl_getAutoExposure(int impl, int* pValue) {
     void* settings;
     void* get = KinectStreamImpl_cameraSetting(impl, INuiColorCameraSettings.Slot.GetAutoExposure, &settings);
     return ((delegate* unmanaged[Stdcall]<void*, int*, int>)get)(settings, pValue) < 0 ? OniStatus.ONI_STATUS_ERROR : OniStatus.ONI_STATUS_OK;
   }
 
-  internal static unsafe OniStatus rn(int impl, int value) {
+  internal static unsafe OniStatus KinectStreamImpl_setAutoWhiteBalance(int impl, int value) {
     void* settings;
     void* set = KinectStreamImpl_cameraSetting(impl, INuiColorCameraSettings.Slot.SetAutoWhiteBalance, &settings);
     return ((delegate* unmanaged[Stdcall]<void*, int, int>)set)(settings, value) < 0 ? OniStatus.ONI_STATUS_ERROR : OniStatus.ONI_STATUS_OK;
   }
 
-  internal static unsafe OniStatus rp(int impl, int value) {
+  internal static unsafe OniStatus KinectStreamImpl_setAutoExposure(int impl, int value) {
     void* settings;
     void* set = KinectStreamImpl_cameraSetting(impl, INuiColorCameraSettings.Slot.SetAutoExposure, &settings);
     return ((delegate* unmanaged[Stdcall]<void*, int, int>)set)(settings, value) < 0 ? OniStatus.ONI_STATUS_ERROR : OniStatus.ONI_STATUS_OK;
@@ -480,7 +480,7 @@ internal partial class Module1 {
 
   /// <summary>Depth pixel to colour pixel through the sensor's mapping, at the impl's depth
   /// resolution and the colour stream's resolution.</summary>
-  internal static unsafe OniStatus rr(int impl, oni.driver.StreamBase* colorStream, int depthX, int depthY, ushort depthZ, int* pColorX, int* pColorY) {
+  internal static unsafe OniStatus KinectStreamImpl_convertDepthToColorCoordinates(int impl, oni.driver.StreamBase* colorStream, int depthX, int depthY, ushort depthZ, int* pColorX, int* pColorY) {
     INuiSensor* sensor = (INuiSensor*)*(int*)impl;
     int colorResolution = (int)GetNuiImageResolution(*(int*)((int)colorStream + 32), *(int*)((int)colorStream + 36));
     int depthResolution = (int)GetNuiImageResolution(*(int*)(impl + 52), *(int*)(impl + 56));

@@ -111,10 +111,7 @@ internal partial class Module1 {
       void** slots = (void**)NativeAlloc((uint)(slotNames.Length * sizeof(void*)));
       for (int i = 0; i < slotNames.Length; i++) {
         foreach (string className in classes) {
-          string name = className + "_" + slotNames[i];
-          // The base stream's destructor and properties keep their own names.
-          name = name == "BaseKinectStream_destroy" ? "qt" : name == "BaseKinectStream_getProperty" ? "qw" : name == "BaseKinectStream_setProperty" ? "qx" : name;
-          MethodInfo method = typeof(Module1).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic);
+          MethodInfo method = typeof(Module1).GetMethod(className + "_" + slotNames[i], BindingFlags.Static | BindingFlags.NonPublic);
           if (method != null) {
             slots[(int)Enum.Parse(slotOrder, slotNames[i])] = method.MethodHandle.GetFunctionPointer().ToPointer();
             break;
@@ -124,8 +121,8 @@ internal partial class Module1 {
       return slots;
     }
 
-    static xnl.w* VideoModes(int pixelFormat, params int[] xyFps) {
-      xnl.w* modes = (xnl.w*)NativeAlloc(16u);
+    static xnl.VideoModeArray* VideoModes(int pixelFormat, params int[] xyFps) {
+      xnl.VideoModeArray* modes = (xnl.VideoModeArray*)NativeAlloc(16u);
       if (modes == null || SetArraySize(modes, (uint)(xyFps.Length / 3)) != 0) {
         throw new OutOfMemoryException();
       }
@@ -248,11 +245,11 @@ internal partial class Module1 {
     Module1.irVideoModes = null;
   }
 
-  internal static unsafe int mr(xnl.v* t, uint nSize) {
+  internal static unsafe int ArrayReserve(xnl.StreamArray* t, uint nSize) {
     return ArrayReserve(t, nSize, 4u);
   }
 
-  internal static unsafe int ms(xnl.w* t, uint nSize) {
+  internal static unsafe int ArrayReserve(xnl.VideoModeArray* t, uint nSize) {
     return ArrayReserve(t, nSize, 16u);
   }
 

@@ -221,7 +221,7 @@ internal partial class Module1 {
   }
 
   internal static unsafe void ColorKinectStream_destroy(kinect_device.ColorKinectStream* t) {
-    qt((kinect_device.BaseKinectStream*)t);
+    BaseKinectStream_destroy((kinect_device.BaseKinectStream*)t);
   }
 
   internal static unsafe OniStatus ColorKinectStream_getProperty(kinect_device.ColorKinectStream* t, int propertyId, void* data, int* pDataSize) {
@@ -230,29 +230,29 @@ internal partial class Module1 {
       case 100:
         // Properties 100 and 101 are forwarded to the shared stream implementation held at offset
         // 24. Every other id falls through to the base stream handling.
-        returnValue = ro(*(int*)((int)t + 24), (int*)data);
+        returnValue = KinectStreamImpl_getAutoWhiteBalance(*(int*)((int)t + 24), (int*)data);
         break;
       case 101:
-        returnValue = rq(*(int*)((int)t + 24), (int*)data);
+        returnValue = KinectStreamImpl_getAutoExposure(*(int*)((int)t + 24), (int*)data);
         break;
       default:
-        returnValue = qw((kinect_device.BaseKinectStream*)t, propertyId, data, pDataSize);
+        returnValue = BaseKinectStream_getProperty((kinect_device.BaseKinectStream*)t, propertyId, data, pDataSize);
         break;
     }
     return returnValue;
   }
 
-  internal static unsafe OniStatus ColorKinectStream_setProperty(kinect_device.ColorKinectStream* t, int propertyId, void* data, int pDataSize) {
+  internal static unsafe OniStatus ColorKinectStream_setProperty(kinect_device.ColorKinectStream* t, int propertyId, void* data, int dataSize) {
     OniStatus returnValue;
     switch (propertyId) {
       case 100:
-        returnValue = rn(*(int*)((int)t + 24), *(int*)data);
+        returnValue = KinectStreamImpl_setAutoWhiteBalance(*(int*)((int)t + 24), *(int*)data);
         break;
       case 101:
-        returnValue = rp(*(int*)((int)t + 24), *(int*)data);
+        returnValue = KinectStreamImpl_setAutoExposure(*(int*)((int)t + 24), *(int*)data);
         break;
       default:
-        returnValue = qx((kinect_device.BaseKinectStream*)t, propertyId, data, pDataSize);
+        returnValue = BaseKinectStream_setProperty((kinect_device.BaseKinectStream*)t, propertyId, data, dataSize);
         break;
     }
     return returnValue;
@@ -304,23 +304,23 @@ internal partial class Module1 {
   }
 
   internal static unsafe OniStatus DepthKinectStream_convertDepthToColorCoordinates(kinect_device.DepthKinectStream* t, oni.driver.StreamBase* colorStream, int depthX, int depthY, ushort depthZ, int* pColorX, int* pColorY) {
-    return rr(*(int*)((int)t + 24), colorStream, depthX, depthY, depthZ, pColorX, pColorY);
+    return KinectStreamImpl_convertDepthToColorCoordinates(*(int*)((int)t + 24), colorStream, depthX, depthY, depthZ, pColorX, pColorY);
   }
 
   internal static unsafe int DepthKinectStream_isPropertySupported(kinect_device.DepthKinectStream* t, int propertyId) {
     return BaseKinectStream_isPropertySupported((kinect_device.BaseKinectStream*)t, propertyId);
   }
 
-  internal static unsafe int SetArraySize(xnl.v* t, uint nSize) {
+  internal static unsafe int SetArraySize(xnl.StreamArray* t, uint nSize) {
     unchecked {
       // Shrinking or keeping the count only rewrites the value at offset 8 and always succeeds.
-      // Growing goes through mr, and the count changes only when mr returns 0.
+      // Growing goes through ArrayReserve, and the count changes only when ArrayReserve returns 0.
       if (nSize <= (uint)(*(int*)((int)t + 8))) {
         *(int*)((int)t + 8) = (int)nSize;
         return 0;
       }
     }
-    int returnValue = mr(t, nSize);
+    int returnValue = ArrayReserve(t, nSize);
     if (returnValue == 0) {
       *(int*)((int)t + 8) = (int)nSize;
       returnValue = 0;
@@ -328,14 +328,14 @@ internal partial class Module1 {
     return returnValue;
   }
 
-  internal static unsafe int SetArraySize(xnl.w* t, uint nSize) {
+  internal static unsafe int SetArraySize(xnl.VideoModeArray* t, uint nSize) {
     unchecked {
       if (nSize <= (uint)(*(int*)((int)t + 8))) {
         *(int*)((int)t + 8) = (int)nSize;
         return 0;
       }
     }
-    int returnValue = ms(t, nSize);
+    int returnValue = ArrayReserve(t, nSize);
     if (returnValue == 0) {
       *(int*)((int)t + 8) = (int)nSize;
       returnValue = 0;
@@ -344,7 +344,7 @@ internal partial class Module1 {
   }
 
   internal static unsafe void IRKinectStream_destroy(kinect_device.IRKinectStream* t) {
-    qt((kinect_device.BaseKinectStream*)t);
+    BaseKinectStream_destroy((kinect_device.BaseKinectStream*)t);
   }
 
   internal static unsafe OniStatus DeviceBase_setProperty(oni.driver.DeviceBase* t, int property, void* data, int dataSize) {
@@ -407,7 +407,7 @@ internal partial class Module1 {
         bool implConstructed = false;
         try {
           if (implMemory != null) {
-            impl = rd(implMemory, *(int*)((int)t + 12), OniSensorType.ONI_SENSOR_COLOR);
+            impl = KinectStreamImpl_construct(implMemory, *(int*)((int)t + 12), OniSensorType.ONI_SENSOR_COLOR);
           }
           implConstructed = true;
         } finally {
@@ -424,7 +424,7 @@ internal partial class Module1 {
       bool streamConstructed = false;
       try {
         if (streamMemory != null) {
-          stream = ls(streamMemory, *(int*)((int)t + 20));
+          stream = ColorKinectStream_construct(streamMemory, *(int*)((int)t + 20));
         }
         streamConstructed = true;
       } finally {
@@ -440,7 +440,7 @@ internal partial class Module1 {
         bool implConstructed = false;
         try {
           if (implMemory != null) {
-            impl = rd(implMemory, *(int*)((int)t + 12), OniSensorType.ONI_SENSOR_DEPTH);
+            impl = KinectStreamImpl_construct(implMemory, *(int*)((int)t + 12), OniSensorType.ONI_SENSOR_DEPTH);
             *(int*)((int)impl + 40) = *(int*)((int)t + 4);
           }
           implConstructed = true;
@@ -457,7 +457,7 @@ internal partial class Module1 {
       bool streamConstructed = false;
       try {
         if (streamMemory != null) {
-          stream = ma(streamMemory, *(int*)((int)t + 16));
+          stream = DepthKinectStream_construct(streamMemory, *(int*)((int)t + 16));
         }
         streamConstructed = true;
       } finally {
@@ -473,7 +473,7 @@ internal partial class Module1 {
         bool implConstructed = false;
         try {
           if (implMemory != null) {
-            impl = rd(implMemory, *(int*)((int)t + 12), OniSensorType.ONI_SENSOR_IR);
+            impl = KinectStreamImpl_construct(implMemory, *(int*)((int)t + 12), OniSensorType.ONI_SENSOR_IR);
           }
           implConstructed = true;
         } finally {
@@ -488,7 +488,7 @@ internal partial class Module1 {
       bool streamConstructed = false;
       try {
         if (streamMemory != null) {
-          stream = mt(streamMemory, *(int*)((int)t + 20));
+          stream = IRKinectStream_construct(streamMemory, *(int*)((int)t + 20));
         }
         streamConstructed = true;
       } finally {
@@ -563,7 +563,7 @@ internal partial class Module1 {
   internal static unsafe void KinectDriver_statusCallback(int hrStatus, char* instanceName, char* uniqueDeviceName, void* pUserData) {
     // HRESULT convention: negative values are failures. pUserData is taken to be the KinectDriver
     // passed at registration.
-    pv((kinect_device.KinectDriver*)pUserData, instanceName, hrStatus >= 0);
+    KinectDriver_statusUpdate((kinect_device.KinectDriver*)pUserData, instanceName, hrStatus >= 0);
   }
 
   internal static unsafe OniStatus StreamBase_setProperty(oni.driver.StreamBase* t, int property, void* data, int dataSize) {
@@ -678,7 +678,7 @@ internal partial class Module1 {
     }
 
   internal static unsafe uint KinectStreamImpl_threadFunc(void* pThreadParam) {
-    rm((kinect_device.KinectStreamImpl*)pThreadParam);
+    KinectStreamImpl_mainLoop((kinect_device.KinectStreamImpl*)pThreadParam);
     return 0;
   }
 

@@ -117,8 +117,8 @@ namespace kinect_device {
   internal struct KinectDevice {
   }
 
-  /// <summary>Sensor at 0, running at 4, thread at 8, event at 12, streams (xnl.v) at 16, sensor
-  /// type at 32, sensor stream at 36, registration at 40, video mode at 48..60.</summary>
+  /// <summary>Sensor at 0, running at 4, thread at 8, event at 12, streams (xnl.StreamArray) at 16,
+  /// sensor type at 32, sensor stream at 36, registration at 40, video mode at 48..60.</summary>
   [StructLayout(LayoutKind.Sequential, Size = 68)]
   internal struct KinectStreamImpl {
   }
@@ -144,12 +144,12 @@ namespace kinect_device {
 namespace xnl {
   /// <summary>An array of BaseKinectStream*: data at 4, count at 8, allocated at 12.</summary>
   [StructLayout(LayoutKind.Sequential, Size = 16)]
-  internal struct v {
+  internal struct StreamArray {
   }
 
   /// <summary>An array of OniVideoMode: data at 4, count at 8, allocated at 12.</summary>
   [StructLayout(LayoutKind.Sequential, Size = 16)]
-  internal struct w {
+  internal struct VideoModeArray {
   }
 }
 
