@@ -3,14 +3,14 @@ using System.Security;
 using System.Runtime.CompilerServices;
 using System;
 using System.Reflection;
-using b;
+using CrtImplementationDetails;
 
 internal partial class Module1 {
-  internal static bool kt;
-  internal static bool ku;
-  internal static bool kv;
-  internal static int kw;
-  internal static bool kz;
+  internal static bool initializedPerProcess;
+  internal static bool entered;
+  internal static bool initializedNative;
+  internal static int domainCount;
+  internal static bool initializedNativeFromCctor;
   [FixedAddressValueType]
   internal static __enative_startup_state __native_startup_state;
   [FixedAddressValueType]
@@ -18,15 +18,15 @@ internal partial class Module1 {
   [FixedAddressValueType]
   internal static uint __native_vcclrit_reason = uint.MaxValue;
   [FixedAddressValueType]
-  internal static unsafe void** le;
+  internal static unsafe void** __onexitbegin_m;
   [FixedAddressValueType]
-  internal static unsafe void** lf;
+  internal static unsafe void** __onexitend_m;
   [FixedAddressValueType]
-  internal static uint ld;
-  internal static float je;
-  internal static float ja;
-  internal static float jg;
-  internal static float jf;
+  internal static uint __exit_list_size;
+  internal static float sqrtTwo;
+  internal static float sqrtThree;
+  internal static float sqrtTwoPi;
+  internal static float goldenRatioConjugate;
 
   /// <summary>
   /// What a mixed assembly's module constructor does: the whole staged initialization on a
@@ -45,7 +45,7 @@ internal partial class Module1 {
   }
 
   [SecurityCritical]
-  internal static unsafe void ta(LanguageSupport* languageSupport) {
+  internal static unsafe void LanguageSupport_InitializeStages(LanguageSupport* languageSupport) {
     InitDomainInitialized();
     InitDomainUninitialized();
     InitIsDefaultDomain();
@@ -56,9 +56,9 @@ internal partial class Module1 {
     if (!IsSafeForManagedCode()) {
       throw new InvalidOperationException("Managed code cannot run while the loader lock is held.");
     }
-    Module1.isDefaultDomain = si();
+    Module1.isDefaultDomain = IsDefaultDomain();
 
-    SetMessage((cf*)languageSupport, "The C++ module failed to load during vtable initialization.\n");
+    SetMessage((gcroot*)languageSupport, "The C++ module failed to load during vtable initialization.\n");
     Module1.vtablesInitState = Progress.State.Started;
     // A slot holds the most derived class's method of the slot's name, as a C++ vtable would.
     Module1.KinectDriver_vtable = Vtable(typeof(oni.driver.DriverBase.Slot), "KinectDriver", "DriverBase");
@@ -70,10 +70,10 @@ internal partial class Module1 {
 
     InitializeDefaultAppDomain(languageSupport);
 
-    SetMessage((cf*)languageSupport, "The C++ module failed to load during native initialization.\n");
+    SetMessage((gcroot*)languageSupport, "The C++ module failed to load during native initialization.\n");
     Module1.nativeInitState = Progress.State.Started;
     if (NeedsInitialization()) {
-      Module1.kz = Module1.__native_startup_state == __enative_startup_state.__uninitialized;
+      Module1.initializedNativeFromCctor = Module1.__native_startup_state == __enative_startup_state.__uninitialized;
       Module1.__native_startup_state = __enative_startup_state.__initializing;
       if (_initatexit_m() == 0) {
         throw new OutOfMemoryException();
@@ -88,17 +88,17 @@ internal partial class Module1 {
       Module1.irVideoModes = VideoModes(202, 640, 480, 30);
       RegisterStaticCleanup();
       Module1.__native_startup_state = __enative_startup_state.__initialized;
-      Module1.kv = true;
+      Module1.initializedNative = true;
     }
     Module1.nativeInitState = Progress.State.Finished;
 
-    SetMessage((cf*)languageSupport, "The C++ module failed to load during process initialization.\n");
+    SetMessage((gcroot*)languageSupport, "The C++ module failed to load during process initialization.\n");
     Module1.perProcessInitState = Progress.State.Started;
-    Module1.kt = true;
-    Module1.ku = true;
+    Module1.initializedPerProcess = true;
+    Module1.entered = true;
     Module1.perProcessInitState = Progress.State.Finished;
 
-    SetMessage((cf*)languageSupport, "The C++ module failed to load during appdomain initialization.\n");
+    SetMessage((gcroot*)languageSupport, "The C++ module failed to load during appdomain initialization.\n");
     Module1.perAppDomainInitState = Progress.State.Started;
     _initatexit_app_domain();
     Module1.perAppDomainInitState = Progress.State.Finished;
@@ -138,44 +138,44 @@ internal partial class Module1 {
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static bool si() {
+  internal static bool IsDefaultDomain() {
     return AppDomain.CurrentDomain.IsDefaultAppDomain();
   }
 
   /// <summary>The module always has native initializers: the constants and the video mode tables.</summary>
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static bool sj() {
+  internal static bool HasNative() {
     return true;
   }
 
   /// <summary>Mono has one domain, the default, so the callback runs here.</summary>
   [SecurityCritical]
-  internal static unsafe void sm() {
+  internal static unsafe void DefaultDomain_Initialize() {
     if (NeedsInitialization()) {
       DoNothing(null);
     }
   }
 
   [SecurityCritical]
-  internal static unsafe void td() {
+  internal static unsafe void DefaultDomain_Uninitialize() {
     if (NeedsUninitialization()) {
       UninitializeDefaultDomain(null);
     }
   }
 
   [SecurityCritical]
-  internal static unsafe void tq(object value) {
+  internal static unsafe void SetLock(object value) {
     Module1.atExitLock = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
   }
 
   [SecurityCritical]
-  internal static object tr() {
+  internal static object GetLock() {
     ValueType handle = GetLockHandle();
     return handle == null ? null : ((GCHandle)handle).Target;
   }
 
   [SecurityCritical]
-  internal static unsafe void ts() {
+  internal static unsafe void DestructLock() {
     if (Module1.atExitLock != null) {
       GCHandle.FromIntPtr(new IntPtr(Module1.atExitLock)).Free();
       Module1.atExitLock = null;
@@ -184,17 +184,17 @@ internal partial class Module1 {
 
   [SecurityCritical]
   internal static unsafe int _atexit_m(delegate*<void> func) {
-    fixed (uint* size = &Module1.ld)
-    fixed (void*** end = &Module1.lf)
-    fixed (void*** begin = &Module1.le) {
+    fixed (uint* size = &Module1.__exit_list_size)
+    fixed (void*** end = &Module1.__onexitend_m)
+    fixed (void*** begin = &Module1.__onexitbegin_m) {
       return _atexit_helper(func, size, end, begin);
     }
   }
 
   [SecurityCritical]
   internal static unsafe void _exit_callback() {
-    fixed (void*** end = &Module1.lf)
-    fixed (void*** begin = &Module1.le) {
+    fixed (void*** end = &Module1.__onexitend_m)
+    fixed (void*** begin = &Module1.__onexitbegin_m) {
       _onexit_run(begin, end);
     }
   }
@@ -233,7 +233,7 @@ internal partial class Module1 {
     DeallocGlobalLock();
   }
 
-  internal static unsafe void pl() {
+  internal static unsafe void StaticCleanup() {
     NativeFree((void*)*(int*)((int)Module1.colorVideoModes + 4));
     NativeFree(Module1.colorVideoModes);
     Module1.colorVideoModes = null;

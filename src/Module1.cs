@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using System;
 using System.Diagnostics;
 using System.Threading;
-using b;
+using CrtImplementationDetails;
 
 internal partial class Module1 {
   /// <summary>
@@ -543,7 +543,7 @@ internal partial class Module1 {
   }
 
   internal static unsafe void RegisterStaticCleanup() {
-    Module1._atexit_m(&pl);
+    Module1._atexit_m(&StaticCleanup);
   }
 
   internal static unsafe void KinectDriver_shutdown(kinect_device.KinectDriver* t) {
@@ -579,20 +579,20 @@ internal partial class Module1 {
   }
 
   internal static void InitSqrtTwo() {
-    Module1.je = (float)System.Math.Sqrt(2);
+    Module1.sqrtTwo = (float)System.Math.Sqrt(2);
   }
 
   internal static void InitSqrtThree() {
-    Module1.ja = (float)System.Math.Sqrt(3);
+    Module1.sqrtThree = (float)System.Math.Sqrt(3);
   }
 
   internal static void InitSqrtTwoPi() {
-    Module1.jg = (float)System.Math.Sqrt(2 * System.Math.PI);
+    Module1.sqrtTwoPi = (float)System.Math.Sqrt(2 * System.Math.PI);
   }
 
   internal static void InitGoldenRatioConjugate() {
     // (√5 − 1) / 2 ≈ 0.618. The square root is rounded to float before the subtraction.
-    Module1.jf = (float)(((float)System.Math.Sqrt(5d) - 1d) * 0.5);
+    Module1.goldenRatioConjugate = (float)(((float)System.Math.Sqrt(5d) - 1d) * 0.5);
   }
 
   internal static unsafe int BaseKinectStream_isPropertySupported(kinect_device.BaseKinectStream* t, int propertyId) {
@@ -729,12 +729,12 @@ internal partial class Module1 {
 
   [SecuritySafeCritical] [return: MarshalAs(UnmanagedType.U1)]
   internal static bool NeedsInitialization() {
-    return (si() && !kt) || (sj() && !kv && Module1.__native_startup_state == __enative_startup_state.__uninitialized);
+    return (IsDefaultDomain() && !initializedPerProcess) || (HasNative() && !initializedNative && Module1.__native_startup_state == __enative_startup_state.__uninitialized);
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
   internal static bool NeedsUninitialization() {
-    return ku;
+    return entered;
   }
 
   internal static void InitDomainInitialized() {
@@ -767,13 +767,13 @@ internal partial class Module1 {
 
   [SecurityCritical]
   internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* languageSupport) {
-    SetMessage((cf*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-    sm();
+    SetMessage((gcroot*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+    DefaultDomain_Initialize();
   }
 
   [SecurityCritical, DebuggerStepThrough]
   internal static unsafe void InitializeUninitializer(LanguageSupport* languageSupport) {
-    SetMessage((cf*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
+    SetMessage((gcroot*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
     RegisterModuleUninitializer(DomainUnload);
   }
 
@@ -786,14 +786,14 @@ internal partial class Module1 {
   internal static unsafe int UninitializeDefaultDomain(void* cookie) {
     _exit_callback();
     // Managed exit callbacks run before the native CRT is shut down. The CRT is shut down only if
-    // kz was set, and kz is then cleared so it is not shut down twice.
-    kt = false;
-    if (kz) {
+    // initializedNativeFromCctor was set, and it is then cleared so it is not shut down twice.
+    initializedPerProcess = false;
+    if (initializedNativeFromCctor) {
       _cexit();
       Module1.__native_startup_state = __enative_startup_state.__uninitialized;
-      kz = false;
+      initializedNativeFromCctor = false;
     }
-    kv = false;
+    initializedNative = false;
     return 0;
   }
 
@@ -803,11 +803,11 @@ internal partial class Module1 {
         // fires more than once or on several threads.
         if (Module1.domainInitialized != 0 && Interlocked.Exchange(ref Module1.domainUninitialized, 1) == 0) {
             // The decrement result is captured before the domain callbacks run. Only the caller
-            // that takes kw to zero calls td.
-            bool decrementReached = Interlocked.Decrement(ref Module1.kw) == 0;
+            // that takes domainCount to zero calls DefaultDomain_Uninitialize.
+            bool decrementReached = Interlocked.Decrement(ref Module1.domainCount) == 0;
             Module1.UninitializeAppDomain();
             if (decrementReached) {
-                Module1.td();
+                Module1.DefaultDomain_Uninitialize();
             }
         }
     }
@@ -817,10 +817,10 @@ internal partial class Module1 {
     try {
       // Any failure during cleanup is rethrown together with the original load exception, so
       // neither is lost.
-      bool temp_bool_01 = Interlocked.Decrement(ref Module1.kw) == 0;
+      bool decrementReached = Interlocked.Decrement(ref Module1.domainCount) == 0;
       Module1.UninitializeAppDomain();
-      if (temp_bool_01) {
-        Module1.td();
+      if (decrementReached) {
+        Module1.DefaultDomain_Uninitialize();
       }
     } catch (System.Exception nestedException) {
       ThrowNestedModuleLoadException(innerException, nestedException);
@@ -831,47 +831,47 @@ internal partial class Module1 {
 
   [SecurityCritical]
   internal static unsafe LanguageSupport* LanguageSupport_construct(LanguageSupport* languageSupport) {
-    AllocMessageHandle((cf*)languageSupport);
+    AllocMessageHandle((gcroot*)languageSupport);
     return languageSupport;
   }
 
   [SecurityCritical]
   internal static unsafe void LanguageSupport_destroy(LanguageSupport* languageSupport) {
-    FreeMessageHandle((cf*)languageSupport);
+    FreeMessageHandle((gcroot*)languageSupport);
   }
 
   [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success), SecurityCritical, DebuggerStepThrough]
   internal static unsafe void LanguageSupport_Initialize(LanguageSupport* languageSupport) {
-    bool hasScopedGcHandle = false;
+    bool incremented = false;
     RuntimeHelpers.PrepareConstrainedRegions();
     try {
       // The message is set before each stage so that a failure reports the stage reached. Later
       // stages overwrite it, and GetMessage returns the latest one.
-      SetMessage((cf*)languageSupport, "The C++ module failed to load.\n");
+      SetMessage((gcroot*)languageSupport, "The C++ module failed to load.\n");
       RuntimeHelpers.PrepareConstrainedRegions();
       // The increment sits in a finally block so a thread abort cannot split it from setting the
       // flag. Cleanup then decrements only if this increment happened.
       try {
       } finally {
-        Interlocked.Increment(ref Module1.kw);
-        hasScopedGcHandle = true;
+        Interlocked.Increment(ref Module1.domainCount);
+        incremented = true;
       }
-      ta(languageSupport);
+      LanguageSupport_InitializeStages(languageSupport);
     } catch (System.Exception innerException) {
-      if (hasScopedGcHandle) {
+      if (incremented) {
         Cleanup(languageSupport, innerException);
       }
-      ThrowModuleLoadException(GetMessage((cf*)languageSupport), innerException);
+      ThrowModuleLoadException(GetMessage((gcroot*)languageSupport), innerException);
     } catch {
-      if (hasScopedGcHandle) {
+      if (incremented) {
         Cleanup(languageSupport, null);
       }
-      ThrowModuleLoadException(GetMessage((cf*)languageSupport), (Exception)null);
+      ThrowModuleLoadException(GetMessage((gcroot*)languageSupport), (Exception)null);
     }
   }
 
   [DebuggerStepThrough, SecuritySafeCritical]
-  internal static unsafe cf* AllocMessageHandle(cf* handleSlot) {
+  internal static unsafe gcroot* AllocMessageHandle(gcroot* handleSlot) {
     // The handle starts with no target, and SetMessage fills it later. It is stored as a 32-bit
     // int in the slot, and FreeMessageHandle must be called exactly once to release it.
     IntPtr handle = (IntPtr)GCHandle.Alloc(null);
@@ -880,21 +880,21 @@ internal partial class Module1 {
   }
 
   [SecurityCritical, DebuggerStepThrough]
-  internal static unsafe void FreeMessageHandle(cf* handleSlot) {
+  internal static unsafe void FreeMessageHandle(gcroot* handleSlot) {
     GCHandle handle = (GCHandle)new IntPtr(*(int*)handleSlot);
     handle.Free();
     *(int*)handleSlot = 0;
   }
 
   [SecurityCritical, DebuggerStepThrough]
-  internal static unsafe cf* SetMessage(cf* handleSlot, string message) {
+  internal static unsafe gcroot* SetMessage(gcroot* handleSlot, string message) {
     GCHandle handle = (GCHandle)new IntPtr(*(int*)handleSlot);
     handle.Target = message;
     return handleSlot;
   }
 
   [SecuritySafeCritical]
-  internal static unsafe string GetMessage(cf* handleSlot) {
+  internal static unsafe string GetMessage(gcroot* handleSlot) {
     GCHandle handle = (GCHandle)new IntPtr(*(int*)handleSlot);
     return (string)handle.Target;
   }
@@ -911,12 +911,12 @@ internal partial class Module1 {
   [DebuggerStepThrough, SecurityCritical]
   internal static unsafe void ConstructLock(object value) {
     Module1.atExitLock = null;
-    tq(value);
+    SetLock(value);
   }
 
   [SecuritySafeCritical, DebuggerStepThrough] [return: MarshalAs(UnmanagedType.U1)]
   internal static bool IsLockInitialized() {
-    return tr() != null;
+    return GetLock() != null;
   }
 
   [SecurityCritical, DebuggerStepThrough]
@@ -932,21 +932,21 @@ internal partial class Module1 {
 
   [SecurityCritical, DebuggerStepThrough]
   internal static void RemoveLockRef() {
-    // The count is not interlocked. When it reaches zero, ts is called.
+    // The count is not interlocked. When it reaches zero, DestructLock is called.
     Module1.atExitLockRefCount = Module1.atExitLockRefCount - 1;
     if (Module1.atExitLockRefCount == 0) {
-      ts();
+      DestructLock();
     }
   }
 
   [DebuggerStepThrough, SecurityCritical]
   internal static void EnterLock() {
-    Monitor.Enter(tr());
+    Monitor.Enter(GetLock());
   }
 
   [SecurityCritical, DebuggerStepThrough]
   internal static void ExitLock() {
-    Monitor.Exit(tr());
+    Monitor.Exit(GetLock());
   }
 
   [SecurityCritical, DebuggerStepThrough] [return: MarshalAs(UnmanagedType.U1)]
@@ -1052,9 +1052,9 @@ internal partial class Module1 {
       // 128 bytes hold 32 four-byte entries, which matches the size of 32. begin equal to end
       // means the list is empty.
       IntPtr value = Marshal.AllocHGlobal(128);
-      Module1.le = (void**)EncodePointer(value.ToPointer());
-      Module1.lf = Module1.le;
-      Module1.ld = 32u;
+      Module1.__onexitbegin_m = (void**)EncodePointer(value.ToPointer());
+      Module1.__onexitend_m = Module1.__onexitbegin_m;
+      Module1.__exit_list_size = 32u;
       returnValue = 1;
     }
     return returnValue;

@@ -9,19 +9,19 @@ namespace System.Runtime.CompilerServices {
   }
 }
 
-namespace b {
+namespace CrtImplementationDetails {
   internal static class Progress {
     internal enum State { Uninitialized, Started, Finished }
   }
 
-  /// <summary>The first 4 bytes are the cf message slot.</summary>
+  /// <summary>The first 4 bytes are the gcroot message slot.</summary>
   [StructLayout(LayoutKind.Sequential, Size = 4)]
   internal struct LanguageSupport {
   }
 
   /// <summary>A 4-byte slot holding a GCHandle's value.</summary>
   [StructLayout(LayoutKind.Sequential, Size = 4)]
-  internal struct cf {
+  internal struct gcroot {
   }
 
   internal enum __enative_startup_state { __uninitialized, __initializing, __initialized }

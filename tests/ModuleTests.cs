@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Xunit;
-using b;
+using CrtImplementationDetails;
 
 public unsafe class ModuleTests {
   [Fact]
@@ -10,11 +10,11 @@ public unsafe class ModuleTests {
     Assert.Equal(new[] { Progress.State.Finished, Progress.State.Finished, Progress.State.Finished, Progress.State.Finished },
       new[] { Module1.vtablesInitState, Module1.nativeInitState, Module1.perProcessInitState, Module1.perAppDomainInitState });
     Assert.Equal(1, Module1.domainInitialized);
-    Assert.Equal((float)Math.Sqrt(2), Module1.je);
-    Assert.Equal((float)Math.Sqrt(3), Module1.ja);
-    Assert.Equal((float)Math.Sqrt(2 * Math.PI), Module1.jg);
-    Assert.Equal(0.618f, Module1.jf, 3);
-    Assert.True(Module1.le != null && Module1.__onexitbegin_app_domain != null && Module1.ld == 32u);
+    Assert.Equal((float)Math.Sqrt(2), Module1.sqrtTwo);
+    Assert.Equal((float)Math.Sqrt(3), Module1.sqrtThree);
+    Assert.Equal((float)Math.Sqrt(2 * Math.PI), Module1.sqrtTwoPi);
+    Assert.Equal(0.618f, Module1.goldenRatioConjugate, 3);
+    Assert.True(Module1.__onexitbegin_m != null && Module1.__onexitbegin_app_domain != null && Module1.__exit_list_size == 32u);
     Assert.True(Module1.KinectDevice_vtable[(int)oni.driver.DeviceBase.Slot.createStream] != null);
     Assert.False(Module1.NeedsInitialization());
     Assert.Equal(-1, Module1._atexit_m(null));
@@ -42,7 +42,7 @@ public unsafe class ModuleTests {
     for (int i = 0; i < 40; i++) Module1._atexit_m(&Counted);
     Module1._atexit_m(&Last);
     Module1.DomainUnload(null, EventArgs.Empty);
-    string once = string.Join(",", ran) + $" tables {(Module1.colorVideoModes == null ? "freed" : "kept")} kv {Module1.kv}";
+    string once = string.Join(",", ran) + $" tables {(Module1.colorVideoModes == null ? "freed" : "kept")} initializedNative {Module1.initializedNative}";
     Module1.DomainUnload(null, EventArgs.Empty);
     AppDomain.CurrentDomain.SetData("result", once + $" then {ran.Count}");
   }
@@ -50,7 +50,7 @@ public unsafe class ModuleTests {
   [Fact]
   public void Unload_RunsExitFunctionsOnceLastFirst() {
     string counted = string.Join(",", new string[40]).Replace(",", "counted,") + "counted";
-    Assert.Equal($"last,{counted},first tables freed kv False then 42", InSecondDomain(UnloadTwice));
+    Assert.Equal($"last,{counted},first tables freed initializedNative False then 42", InSecondDomain(UnloadTwice));
     Assert.True(Module1.colorVideoModes != null);
   }
 
@@ -62,13 +62,13 @@ public unsafe class ModuleTests {
     try {
       Module1.LanguageSupport_Initialize(&languageSupport);
     } catch (ModuleLoadException e) {
-      AppDomain.CurrentDomain.SetData("result", $"{e.Message.Trim()} kw {Module1.kw} list {(Module1.__onexitbegin_app_domain == null ? "freed" : "kept")}");
+      AppDomain.CurrentDomain.SetData("result", $"{e.Message.Trim()} domainCount {Module1.domainCount} list {(Module1.__onexitbegin_app_domain == null ? "freed" : "kept")}");
     }
   }
 
   [Fact]
   public void FailingStage_SurfacesAsModuleLoadExceptionAfterCleanup() {
-    Assert.Equal("The C++ module failed to load. kw 1 list freed", InSecondDomain(FailAtAttach));
+    Assert.Equal("The C++ module failed to load. domainCount 1 list freed", InSecondDomain(FailAtAttach));
   }
 
   [Fact]
